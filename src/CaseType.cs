@@ -1,0 +1,4 @@
+public enum CaseType : byte
+{
+    Normal, Unusual, Rare, Epic, Legendary
+}

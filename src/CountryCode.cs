@@ -1,0 +1,4 @@
+public enum CountryCode : byte
+{
+    Unknown, US, RU, AM
+}

@@ -1,0 +1,4 @@
+public enum LeaderboardType : byte
+{
+    Daily, Weakly, Seasonly, AllTime
+}

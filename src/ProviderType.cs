@@ -1,0 +1,4 @@
+public enum ProviderType : byte
+{
+    Guest, Auto, Register, Login, Facebook, Apple, Google
+}

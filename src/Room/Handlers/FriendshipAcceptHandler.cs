@@ -1,0 +1,55 @@
+using NorroRix.Network;
+
+namespace Room.Handlers
+{
+    public class FriendshipAcceptHandler : MessageHandler
+    {
+        long accountID, friendID;
+        public override bool ReadMessage(Datagram receiveDatagram, int receivedLength)
+        {
+            if (!receiveDatagram.Read(ref friendID, ref receivedLength))
+                return false;
+            if (!Network.CheckedConnections.Contains(senderID))
+                return false;
+            if (!Network.OnlineUsers.TryGetValue(senderID, out accountID))
+                return false;
+
+            return true;
+        }
+
+        public override void ExecuteMessage(Datagram sendDatagram)
+        {
+            var user = UsersDatabase.FindUser(accountID);
+            var friend = UsersDatabase.FindUser(friendID);
+
+            if (user != null && friend != null
+                && user.Friends.Contains(-friendID)
+                && !user.Friends.Contains(friendID)
+                && !friend.Friends.Contains(accountID)
+                && friend.Friends.Count < UserData.MaxFriendsCount)
+            {
+                user.Friends.Remove(-friendID);
+                user.Friends.Add(friendID);
+                friend.Friends.Add(accountID);
+
+                UsersDatabase.UpdateUser(user);
+                UsersDatabase.UpdateUser(friend);
+
+                if (Network.Listeners.TryGetValue(friendID, out var tuple))
+                {
+                    sendDatagram
+                        .Reset()
+                        .Write((byte)ToClientMessageType.FriendshipNiticefication)
+                        .Write(accountID);
+                    Network.SendReliable(tuple.id);
+                }
+
+                sendDatagram
+                    .Reset()
+                    .Write((byte)ToClientMessageType.FriendshipNiticefication)
+                    .Write(friendID);
+                Network.SendReliable(senderID);
+            }
+        }
+    }
+}

@@ -1,0 +1,83 @@
+using System;
+using NorroRix.Network;
+
+namespace Room.Handlers
+{
+    public class GetLeaderboardHandler : MessageHandler
+    {
+        byte typeByte;
+        LeaderboardType type;
+        long accountID;
+        public override bool ReadMessage(Datagram receiveDatagram, int receivedLength)
+        {
+            if (!receiveDatagram.Read(ref typeByte, ref receivedLength))
+                return false;
+
+            type = (LeaderboardType)typeByte;
+
+            if (!Network.CheckedConnections.Contains(senderID))
+                return false;
+            if (!Network.OnlineUsers.TryGetValue(senderID, out accountID))
+                return false;
+
+            return true;
+        }
+
+        public override void ExecuteMessage(Datagram sendDatagram)
+        {
+            sendDatagram
+                .Reset()
+                .Write((byte)ToClientMessageType.GetLeaderboard)
+                .Write((byte)type);
+            switch (type)
+            {
+                case LeaderboardType.Daily:
+                    WriteLeaderboard(LeaderboardsDatabase.DailyLeaderboard, sendDatagram);
+                    break;
+                case LeaderboardType.Weakly:
+                    WriteLeaderboard(LeaderboardsDatabase.WeeklyLeaderboard, sendDatagram);
+                    break;
+                case LeaderboardType.Seasonly:
+                    WriteLeaderboard(LeaderboardsDatabase.SeasonlyLeaderboard, sendDatagram);
+                    break;
+                case LeaderboardType.AllTime:
+                    WriteLeaderboard(LeaderboardsDatabase.AllTimeLeaderboard, sendDatagram);
+                    break;
+                default:
+                    break;
+            }
+            Network.SendReliable(senderID);
+        }
+        void WriteLeaderboard(Leaderboard leaderboard, Datagram sendDatagram)
+        {
+            var cur = 0;
+            var userIDindex = sendDatagram.index;
+            sendDatagram.Write(0L);
+            foreach (var node in leaderboard)
+            {
+                cur++;
+                if (accountID.Equals(node.UserID))
+                {
+                    var tmpIndex = sendDatagram.index;
+                    sendDatagram.Seek(userIDindex).Write(cur).Write(node.ratting).Seek(tmpIndex);
+                    break;
+                }
+            }
+
+            var max = Math.Min(leaderboard.Count, 50);
+            sendDatagram.Write((max));
+            foreach (var node in leaderboard)
+            {
+                if (max-- < 1)
+                    return;
+
+                var user = UsersDatabase.FindUser(node.UserID);
+                sendDatagram
+                    .Write(user.ID)
+                    .Write(node.ratting)
+                    .Write(user.Nickname)
+                    .Write((byte)user.CountryCode);
+            }
+        }
+    }
+}
