@@ -44,7 +44,7 @@ public class TimeBehaviour : MonoBehaviour
                     }
                     else
                     {
-                        if (user.Provider == ProviderType.Alternative && (DateTime.Now - user.LastActionTime).TotalSeconds > 40320)
+                        if (user.Provider == ProviderType.Guest && (DateTime.Now - user.LastActionTime).TotalSeconds > 40320)
                             usersToRemove.Add(user.ID);
                     }
                 });

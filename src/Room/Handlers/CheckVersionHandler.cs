@@ -1,4 +1,4 @@
-using NorroRix.Network;
+using WindCompany.Network;
 namespace Room.Handlers
 {
     public class CheckVersionHandler : MessageHandler
@@ -20,7 +20,7 @@ namespace Room.Handlers
 
             sendDatagram
                 .Reset()
-                .Write((byte)ToClientMessageType.CheckVersionCallback)
+                .Write((byte)SendMessageType.CheckVersion)
                 .Write(version.Equals(Network.Version));
             Network.SendReliable(senderID);
         }

@@ -1,4 +1,4 @@
-using NorroRix.Network;
+using WindCompany.Network;
 
 namespace Room.Handlers
 {
@@ -24,7 +24,7 @@ namespace Room.Handlers
 
             sendDatagram
                 .Reset()
-                .Write((byte)ToClientMessageType.UserFindCallback)
+                .Write((byte)SendMessageType.FindUsersByName)
                 .Write(users.Count);
             foreach (var user in users)
             {

@@ -1,4 +1,4 @@
-using NorroRix.Network;
+using WindCompany.Network;
 
 namespace Room.Handlers
 {
@@ -39,14 +39,14 @@ namespace Room.Handlers
                 {
                     sendDatagram
                         .Reset()
-                        .Write((byte)ToClientMessageType.FriendshipNiticefication)
+                        .Write((byte)SendMessageType.FriendshipAccept)
                         .Write(accountID);
                     Network.SendReliable(tuple.id);
                 }
 
                 sendDatagram
                     .Reset()
-                    .Write((byte)ToClientMessageType.FriendshipNiticefication)
+                    .Write((byte)SendMessageType.FriendshipAccept)
                     .Write(friendID);
                 Network.SendReliable(senderID);
             }

@@ -1,5 +1,5 @@
 using System;
-using NorroRix.Network;
+using WindCompany.Network;
 
 namespace Room.Handlers
 {
@@ -36,7 +36,7 @@ namespace Room.Handlers
                 {
                     sendDatagram
                         .Reset()
-                        .Write((byte)ToClientMessageType.FriendshipOfferNotification)
+                        .Write((byte)SendMessageType.FriendshipOffer)
                         .Write(accountID);
                     Network.SendReliable(tuple.id);
                 }

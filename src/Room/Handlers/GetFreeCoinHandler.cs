@@ -1,5 +1,5 @@
 using System;
-using NorroRix.Network;
+using WindCompany.Network;
 
 namespace Room.Handlers
 {
@@ -28,7 +28,7 @@ namespace Room.Handlers
                     UsersDatabase.UpdateUser(user);
                     sendDatagram
                         .Reset()
-                        .Write((byte)ToClientMessageType.GetFreeCoin)
+                        .Write((byte)SendMessageType.GetFreeCoin)
                         .Write(user.Serialize());
                     Network.SendReliable(senderID);
                 }

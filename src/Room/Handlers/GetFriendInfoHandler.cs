@@ -1,5 +1,5 @@
 using System;
-using NorroRix.Network;
+using WindCompany.Network;
 
 namespace Room.Handlers
 {
@@ -25,7 +25,7 @@ namespace Room.Handlers
             {
                 sendDatagram
                     .Reset()
-                    .Write((byte)ToClientMessageType.GetFriendInfo)
+                    .Write((byte)SendMessageType.GetFriendInfo)
                     .Write(user.ID)
                     .Write(user.Nickname)
                     .Write(user.Level);

@@ -1,5 +1,5 @@
 using System;
-using NorroRix.Network;
+using WindCompany.Network;
 
 namespace Room.Handlers
 {
@@ -27,7 +27,7 @@ namespace Room.Handlers
         {
             sendDatagram
                 .Reset()
-                .Write((byte)ToClientMessageType.GetLeaderboard)
+                .Write((byte)SendMessageType.GetLeaderboard)
                 .Write((byte)type);
             switch (type)
             {

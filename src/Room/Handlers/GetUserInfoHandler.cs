@@ -1,4 +1,4 @@
-using NorroRix.Network;
+using WindCompany.Network;
 
 namespace Room.Handlers
 {
@@ -36,7 +36,7 @@ namespace Room.Handlers
 
                 sendDatagram
                     .Reset()
-                    .Write((byte)ToClientMessageType.GetUserInfo)
+                    .Write((byte)SendMessageType.GetUserInfo)
                     .Write(online)
                     .Write(server)
                     .Write(user.Serialize());

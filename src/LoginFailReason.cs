@@ -1,0 +1,4 @@
+public enum LoginFailReason : byte
+{
+    UserDoesNotExist, WrongLoginOrPassword, UsedLogin, InvalidSign
+}
