@@ -81,7 +81,7 @@ public class Network : MonoBehaviour
 
     public static void SendReliableFragmented(long id)
     {
-        WindNetwork.Send(id, sendDatagram);
+        SendReliable(id);
     }
 
     public static void SendUpdateUser(UserData user)

@@ -132,13 +132,18 @@ public class JobTests
         Assert.Equal(new[] { user.ID }, UsersDatabase.FindUser(offerer.ID).Friends);
     }
 
+    static void Offer(Client offering, Client offered, long offeredID)
+    {
+        offering.Send(ReceiveMessageType.FriendshipOffer, d => d.Write(offeredID));
+        offered.Expect(SendMessageType.FriendshipOffer);
+    }
+
     [Fact]
     public void FriendshipReject_RemovesTheOffer()
     {
         using Client offering = Client.Guest(out UserData offerer);
         using Client offered = Client.Guest(out UserData user);
-        offering.Send(ReceiveMessageType.FriendshipOffer, d => d.Write(user.ID));
-        offered.Expect(SendMessageType.FriendshipOffer);
+        Offer(offering, offered, user.ID);
 
         offered.Send(ReceiveMessageType.FriendshipReject, d => d.Write(offerer.ID)).ExpectNoAnswer();
         Assert.Empty(UsersDatabase.FindUser(user.ID).Friends);
@@ -149,8 +154,7 @@ public class JobTests
     {
         using Client first = Client.Guest(out UserData one);
         using Client second = Client.Guest(out UserData two);
-        first.Send(ReceiveMessageType.FriendshipOffer, d => d.Write(two.ID));
-        second.Expect(SendMessageType.FriendshipOffer);
+        Offer(first, second, two.ID);
         second.Send(ReceiveMessageType.FriendshipAccept, d => d.Write(one.ID));
         first.Expect(SendMessageType.FriendshipAccept);
         second.Expect(SendMessageType.FriendshipAccept);
