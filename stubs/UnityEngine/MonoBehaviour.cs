@@ -99,15 +99,9 @@ namespace UnityEngine
 
         internal static bool Step(IEnumerator routine)
         {
-            try
-            {
-                return routine.MoveNext();
-            }
-            catch (Exception e)
-            {
-                Console.WriteLine(e);
-                return false;
-            }
+            bool goesOn = false;
+            Run(() => goesOn = routine.MoveNext());
+            return goesOn;
         }
 
         static void Run(Action action)

@@ -1,5 +1,5 @@
 // Stands in for the Unity engine: a web request over HttpClient that a coroutine yields on until the reply
-// or the failure is in. error is null on success; downloadHandler.text is empty on failure.
+// or the failure is in. error is null on success; downloadHandler.text is empty when no reply came.
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
