@@ -30,6 +30,11 @@ public class Leaderboard : IEnumerable<Leaderboard.Node>
         nodes.Insert(index < 0 ? nodes.Count : index, node);
     }
 
+    public void Remove(long userID)
+    {
+        nodes.RemoveAll(node => node.UserID == userID);
+    }
+
     public IEnumerator<Node> GetEnumerator()
     {
         return nodes.GetEnumerator();
@@ -76,6 +81,14 @@ public class LeaderboardsDatabase : MonoBehaviour
 
         foreach (Leaderboard leaderboard in Leaderboards)
             leaderboard.AddRatting(userID, delta);
+
+        SaveLeaderboards();
+    }
+
+    public static void RemoveUser(long userID)
+    {
+        foreach (Leaderboard leaderboard in Leaderboards)
+            leaderboard.Remove(userID);
 
         SaveLeaderboards();
     }

@@ -44,7 +44,7 @@ public class TimeBehaviour : MonoBehaviour
                     }
                     else
                     {
-                        if (user.Provider == ProviderType.Guest && (DateTime.Now - user.LastActionTime).TotalSeconds > 40320)
+                        if (user.Provider == ProviderType.Guest && (DateTime.Now - user.LastActionTime).TotalMinutes > 40320)
                             usersToRemove.Add(user.ID);
                     }
                 });
@@ -55,7 +55,8 @@ public class TimeBehaviour : MonoBehaviour
                     top++;
                     if (top > 50) break;
                     UserData user = UsersDatabase.FindUser(node.UserID);
-                    user.Rewards.Add(top > 10 ? RewardType.Leaderboard_Daily_3 : top > 1 ? RewardType.Leaderboard_Daily_2 : RewardType.Leaderboard_Daily_1);
+                    if (user.Rewards.Count < 8)
+                        user.Rewards.Add(top > 10 ? RewardType.Leaderboard_Daily_3 : top > 1 ? RewardType.Leaderboard_Daily_2 : RewardType.Leaderboard_Daily_1);
                     Network.SendUpdateUser(user);
                     UsersDatabase.UpdateUser(user);
                 }
@@ -74,7 +75,8 @@ public class TimeBehaviour : MonoBehaviour
                     top++;
                     if (top > 50) break;
                     UserData user = UsersDatabase.FindUser(node.UserID);
-                    user.Rewards.Add(top > 10 ? RewardType.Leaderboard_Weekly_3 : top > 1 ? RewardType.Leaderboard_Weekly_2 : RewardType.Leaderboard_Weekly_1);
+                    if (user.Rewards.Count < 8)
+                        user.Rewards.Add(top > 10 ? RewardType.Leaderboard_Weekly_3 : top > 1 ? RewardType.Leaderboard_Weekly_2 : RewardType.Leaderboard_Weekly_1);
                     Network.SendUpdateUser(user);
                     UsersDatabase.UpdateUser(user);
                 }
@@ -93,7 +95,8 @@ public class TimeBehaviour : MonoBehaviour
                     top++;
                     if (top > 50) break;
                     UserData user = UsersDatabase.FindUser(node.UserID);
-                    user.Rewards.Add(top > 10 ? RewardType.Leaderboard_Seasonly_3 : top > 1 ? RewardType.Leaderboard_Seasonly_2 : RewardType.Leaderboard_Seasonly_1);
+                    if (user.Rewards.Count < 8)
+                        user.Rewards.Add(top > 10 ? RewardType.Leaderboard_Seasonly_3 : top > 1 ? RewardType.Leaderboard_Seasonly_2 : RewardType.Leaderboard_Seasonly_1);
                     Network.SendUpdateUser(user);
                     UsersDatabase.UpdateUser(user);
                 }

@@ -229,8 +229,8 @@ public class UserData
 
     public override string ToString()
     {
-        return string.Format("{{\"ID\":{0}, \"Provider\":\"{1}\", \"Login\":\"{2}\", \"Password\":\"{3}\", \"Nickname\":\"{4}\", \"Coin\":{5}, \"Rubin\":{6}, \"Level\":{7}, \"Xp\":{8}, \"LastActionTime\": \"{9}\", \"LastGetFreeCoinTime\": \"{10}\", \"Achievements\": \"{11}\"}}",
-            ID, Provider, Login, Password, Nickname, Coin, Rubin, Level, Xp, LastActionTime, LastGetFreeCoinTime, Achievements);
+        return string.Format("{{\"ID\":{0}, \"Provider\":\"{1}\", \"Login\":\"{2}\", \"Nickname\":\"{3}\", \"Coin\":{4}, \"Rubin\":{5}, \"Level\":{6}, \"Xp\":{7}, \"LastActionTime\": \"{8}\", \"LastGetFreeCoinTime\": \"{9}\", \"Achievements\": \"{10}\"}}",
+            ID, Provider, Login, Nickname, Coin, Rubin, Level, Xp, LastActionTime, LastGetFreeCoinTime, Achievements);
     }
 }
 

@@ -74,10 +74,11 @@ public class UsersDatabase : MonoBehaviour
             }
             using (FileStream fileStream = new FileStream("UsersDatabase.mdl", FileMode.OpenOrCreate))
                 fileStream.SetLength(quantity);
-        }
 
-        Write(BitConverter.GetBytes(count - 1), 0);
-        sortedList.Remove(id);
+            Write(BitConverter.GetBytes(count - 1), 0);
+            sortedList.Remove(id);
+            LeaderboardsDatabase.RemoveUser(id);
+        }
     }
 
     public static List<UserData> FindUsersByName(string name, params long[] ignoreIDs)

@@ -64,6 +64,8 @@ public class JobTests
     {
         Client.Registered("Owner", out UserData account).Dispose();
         using Client client = Client.Guest(out UserData guest);
+        guest.Stats.KillCount = 1;
+        client.Send(ReceiveMessageType.UpdateUser, d => d.Write(guest.Serialize()));
 
         client.Send(ReceiveMessageType.Login, d => d.Write((byte)ProviderType.Login).Write("owner").Write("wrong"));
         Assert.Equal(LoginFailReason.WrongLoginOrPassword, (LoginFailReason)client.Expect(SendMessageType.UnableToLogin).ReadByte());
@@ -71,6 +73,7 @@ public class JobTests
         client.Send(ReceiveMessageType.Login, d => d.Write((byte)ProviderType.Login).Write("owner").Write("secret"));
         Assert.Equal(account.ID, client.Expect(SendMessageType.Logined).User().ID);
         Assert.Null(UsersDatabase.FindUser(guest.ID));
+        Assert.DoesNotContain(LeaderboardsDatabase.AllTimeLeaderboard, node => node.UserID == guest.ID);
     }
 
     [Theory]
@@ -255,10 +258,16 @@ public class JobTests
     {
         using Client client = Client.Guest(out UserData active);
         Client.Guest(out UserData idle).Dispose();
+        Client.Guest(out UserData resting).Dispose();
+        Client.Guest(out UserData rewarded).Dispose();
         active.DailyBonus = -2;
         UsersDatabase.UpdateUser(active);
-        UsersDatabase.Write(BitConverter.GetBytes(DateTime.Now.AddDays(-2).TimeToUnix()), UsersDatabase.GetUserIndex(idle.ID) + 175);
+        rewarded.Rewards.AddRange(Enumerable.Repeat(RewardType.Leaderboard_Weekly_1, 8));
+        UsersDatabase.UpdateUser(rewarded);
+        UsersDatabase.Write(BitConverter.GetBytes(DateTime.Now.AddDays(-29).TimeToUnix()), UsersDatabase.GetUserIndex(idle.ID) + 175);
+        UsersDatabase.Write(BitConverter.GetBytes(DateTime.Now.AddDays(-2).TimeToUnix()), UsersDatabase.GetUserIndex(resting.ID) + 175);
         LeaderboardsDatabase.AddRatting(active.ID, 1000000);
+        LeaderboardsDatabase.AddRatting(rewarded.ID, 999999);
 
         PlayerPrefs.SetInt("Time_Day", DateTime.Now.TimeToUnix() / 86400 - 1);
         new GameObject("Time").AddComponent<TimeBehaviour>();
@@ -268,6 +277,8 @@ public class JobTests
         Assert.Contains(RewardType.Leaderboard_Daily_1, UsersDatabase.FindUser(active.ID).Rewards);
         Assert.Equal(0, LeaderboardsDatabase.DailyLeaderboard.Count);
         Assert.Null(UsersDatabase.FindUser(idle.ID));
+        Assert.NotNull(UsersDatabase.FindUser(resting.ID));
+        Assert.Equal(8, UsersDatabase.FindUser(rewarded.ID).Rewards.Count);
     }
 
     [Fact]

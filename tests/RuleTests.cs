@@ -65,6 +65,7 @@ public class RuleTests
         users.ForEach(UsersDatabase.AddUser);
 
         UsersDatabase.RemoveUser(users[2].ID);
+        UsersDatabase.RemoveUser(users[2].ID);
 
         Assert.Null(UsersDatabase.FindUser(users[2].ID));
         foreach (UserData user in users.Where(user => user != users[2]))

@@ -33,7 +33,7 @@ namespace SignApi
         const string ApiVersion = "v14.0";
         const string AppID = "YOUR_FACEBOOK_APP_ID";
         const string ClientSecret = "YOUR_FACEBOOK_CLIENT_SECRET";
-        const string WebSiteUri = "http://203.0.113.10";
+        const string WebSiteUri = "https://203.0.113.10";
         const string GameIconUri = "https://images.example/game-icon.jpg";
         const string CompanyIconUri = "https://images.example/company-icon.jpg";
         const string GameName = "Surviwar.io";
@@ -97,9 +97,9 @@ namespace SignApi
                 }
 
                 var responseData = JsonUtility.FromJson<UserResponseData>(request.downloadHandler.text);
-                if (Equals(accessTokenResponseData.access_token, default))
+                if (Equals(responseData.id, default))
                 {
-                    callback?.Invoke(default, "MissingAccessToken");
+                    callback?.Invoke(default, "MissingUserData");
                     yield break;
                 }
 

@@ -31,7 +31,7 @@ namespace SignApi
 
         const string AppID = "YOUR_GOOGLE_CLIENT_ID";
         const string ClientSecret = "YOUR_GOOGLE_CLIENT_SECRET";
-        const string WebSiteUri = "http://203.0.113.10";
+        const string WebSiteUri = "https://203.0.113.10";
         const string GameIconUri = "https://images.example/game-icon.jpg";
         const string CompanyIconUri = "https://images.example/company-icon.jpg";
         const string GameName = "Surviwar.io";
@@ -42,7 +42,7 @@ namespace SignApi
         static string GetOrderTransmissionUri(int transmission_id) => $"{WebSiteUri}/api/auth/order-trasmission?transmission_id={transmission_id}";
         static string GetReceiveCodeUri(int transmission_id) => $"{WebSiteUri}/api/auth/receive-code?transmission_id={transmission_id}";
         static string GetCodeAPIUri(int transmission_id) => $"https://accounts.google.com/o/oauth2/v2/auth?client_id={AppID}&scope=profile&response_type=code&state={{\"TransmissionID\":{transmission_id},\"GameName\":\"{GameName}\",\"GameIconUri\":\"{GameIconUri}\",\"CompanyIconUri\":\"{CompanyIconUri}\",\"Language\":\"{Language}\",\"Provider\":\"{Provider}\"}}&redirect_uri={GetRedirectUri()}";
-        static string GetAccessTokenAPIUri(string sign_code) => $"https://oauth2.googleapis.com/token?client_id={AppID}&client_secret={ClientSecret}&redirect_uri={GetRedirectUri()}&code={sign_code}";
+        static string GetAccessTokenAPIUri(string sign_code) => "https://oauth2.googleapis.com/token";
         static Dictionary<string, string> GetAccessTokenAPIPostFields(string sign_code) => new() { { "client_id", AppID }, { "client_secret", ClientSecret }, { "redirect_uri", GetRedirectUri() }, { "code", sign_code }, { "grant_type", "authorization_code" } };
         static string GetUserDataAPIUri(string access_token) => $"https://www.googleapis.com/oauth2/v1/userinfo?alt=json&access_token={access_token}";
 
@@ -97,9 +97,9 @@ namespace SignApi
                 Debug.Log(request.downloadHandler.text);
 
                 var responseData = JsonUtility.FromJson<UserResponseData>(request.downloadHandler.text);
-                if (Equals(accessTokenResponseData.access_token, default))
+                if (Equals(responseData.id, default))
                 {
-                    callback?.Invoke(default, "MissingAccessToken");
+                    callback?.Invoke(default, "MissingUserData");
                     yield break;
                 }
 
