@@ -8,7 +8,7 @@ public class Leaderboard : IEnumerable<Leaderboard.Node>
     public class Node
     {
         public long UserID;
-        public int ratting;
+        public int Rating;
     }
 
     private List<Node> nodes = new List<Node>();
@@ -20,13 +20,13 @@ public class Leaderboard : IEnumerable<Leaderboard.Node>
         nodes.Clear();
     }
 
-    public void AddRatting(long userID, int delta)
+    public void AddRating(long userID, int delta)
     {
         Node node = nodes.Find(other => other.UserID == userID) ?? new Node { UserID = userID };
         nodes.Remove(node);
-        node.ratting += delta;
+        node.Rating += delta;
 
-        int index = nodes.FindIndex(other => other.ratting < node.ratting);
+        int index = nodes.FindIndex(other => other.Rating < node.Rating);
         nodes.Insert(index < 0 ? nodes.Count : index, node);
     }
 
@@ -71,16 +71,16 @@ public class LeaderboardsDatabase : MonoBehaviour
         using (BinaryReader reader = new BinaryReader(File.OpenRead(FileName)))
             foreach (Leaderboard leaderboard in Leaderboards)
                 for (int count = reader.ReadInt32(); count > 0; count--)
-                    leaderboard.AddRatting(reader.ReadInt64(), reader.ReadInt32());
+                    leaderboard.AddRating(reader.ReadInt64(), reader.ReadInt32());
     }
 
-    public static void AddRatting(long userID, int delta)
+    public static void AddRating(long userID, int delta)
     {
         if (delta == 0)
             return;
 
         foreach (Leaderboard leaderboard in Leaderboards)
-            leaderboard.AddRatting(userID, delta);
+            leaderboard.AddRating(userID, delta);
 
         SaveLeaderboards();
     }
@@ -102,7 +102,7 @@ public class LeaderboardsDatabase : MonoBehaviour
                 foreach (Leaderboard.Node node in leaderboard)
                 {
                     writer.Write(node.UserID);
-                    writer.Write(node.ratting);
+                    writer.Write(node.Rating);
                 }
             }
     }

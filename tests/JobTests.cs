@@ -179,7 +179,7 @@ public class JobTests
 
         client.Send(ReceiveMessageType.UpdateUser, d => d.Write(user.Serialize())).ExpectNoAnswer();
         Assert.Equal(500, UsersDatabase.FindUser(user.ID).Coin);
-        Assert.Equal(4, LeaderboardsDatabase.AllTimeLeaderboard.Single(node => node.UserID == user.ID).ratting);
+        Assert.Equal(4, LeaderboardsDatabase.AllTimeLeaderboard.Single(node => node.UserID == user.ID).Rating);
 
         user.ID = other.ID;
         client.Send(ReceiveMessageType.UpdateUser, d => d.Write(user.Serialize())).ExpectNoAnswer();
@@ -266,8 +266,8 @@ public class JobTests
         UsersDatabase.UpdateUser(rewarded);
         UsersDatabase.Write(BitConverter.GetBytes(DateTime.Now.AddDays(-29).TimeToUnix()), UsersDatabase.GetUserIndex(idle.ID) + 175);
         UsersDatabase.Write(BitConverter.GetBytes(DateTime.Now.AddDays(-2).TimeToUnix()), UsersDatabase.GetUserIndex(resting.ID) + 175);
-        LeaderboardsDatabase.AddRatting(active.ID, 1000000);
-        LeaderboardsDatabase.AddRatting(rewarded.ID, 999999);
+        LeaderboardsDatabase.AddRating(active.ID, 1000000);
+        LeaderboardsDatabase.AddRating(rewarded.ID, 999999);
 
         PlayerPrefs.SetInt("Time_Day", DateTime.Now.TimeToUnix() / 86400 - 1);
         new GameObject("Time").AddComponent<TimeBehaviour>();

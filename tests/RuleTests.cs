@@ -79,11 +79,11 @@ public class RuleTests
         UserData[] users = Enumerable.Range(0, 3).Select(i => new UserData().Init(UsersDatabase.GenerateID, ProviderType.Guest, "guest", "p", "Rated_" + i, CountryCode.Unknown)).ToArray();
         foreach (UserData user in users)
             UsersDatabase.AddUser(user);
-        LeaderboardsDatabase.AddRatting(users[0].ID, 2);
-        LeaderboardsDatabase.AddRatting(users[1].ID, 5);
-        LeaderboardsDatabase.AddRatting(users[2].ID, 2);
-        LeaderboardsDatabase.AddRatting(users[0].ID, 1);
-        Func<Leaderboard, (long, int)[]> read = board => board.Select(node => (node.UserID, node.ratting)).ToArray();
+        LeaderboardsDatabase.AddRating(users[0].ID, 2);
+        LeaderboardsDatabase.AddRating(users[1].ID, 5);
+        LeaderboardsDatabase.AddRating(users[2].ID, 2);
+        LeaderboardsDatabase.AddRating(users[0].ID, 1);
+        Func<Leaderboard, (long, int)[]> read = board => board.Select(node => (node.UserID, node.Rating)).ToArray();
         var before = new[] { LeaderboardsDatabase.DailyLeaderboard, LeaderboardsDatabase.WeeklyLeaderboard, LeaderboardsDatabase.SeasonlyLeaderboard, LeaderboardsDatabase.AllTimeLeaderboard }.Select(read).ToArray();
         Assert.Equal(new[] { (users[1].ID, 5), (users[0].ID, 3), (users[2].ID, 2) }, before[3].Where(node => users.Any(user => user.ID == node.Item1)));
 

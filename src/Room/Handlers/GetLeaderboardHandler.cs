@@ -59,7 +59,7 @@ namespace Room.Handlers
                 if (accountID.Equals(node.UserID))
                 {
                     var tmpIndex = sendDatagram.index;
-                    sendDatagram.Seek(userIDindex).Write(cur).Write(node.ratting).Seek(tmpIndex);
+                    sendDatagram.Seek(userIDindex).Write(cur).Write(node.Rating).Seek(tmpIndex);
                     break;
                 }
             }
@@ -74,7 +74,7 @@ namespace Room.Handlers
                 var user = UsersDatabase.FindUser(node.UserID);
                 sendDatagram
                     .Write(user.ID)
-                    .Write(node.ratting)
+                    .Write(node.Rating)
                     .Write(user.Nickname)
                     .Write((byte)user.CountryCode);
             }

@@ -37,7 +37,7 @@ namespace Room.Handlers
 
             if (foundUser != null)
             {
-                LeaderboardsDatabase.AddRatting(user.ID, user.Stats.KillCount - foundUser.Stats.KillCount);
+                LeaderboardsDatabase.AddRating(user.ID, user.Stats.KillCount - foundUser.Stats.KillCount);
                 UsersDatabase.UpdateUser(user);
             }
         }
