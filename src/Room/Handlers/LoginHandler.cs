@@ -119,16 +119,16 @@ namespace Room.Handlers
 
                     break;
                 case ProviderType.Login:
-                    UserData foundUser_2 = UsersDatabase.Login(login, password);
+                    UserData loginUser = UsersDatabase.Login(login, password);
 
-                    if (foundUser_2 != null)
+                    if (loginUser != null)
                     {
                         if (UsersDatabase.FindUser(accountID).Provider.Equals(ProviderType.Guest))
                             UsersDatabase.RemoveUser(accountID);
 
-                        Network.Logined(foundUser_2, senderID);
+                        Network.Logined(loginUser, senderID);
 
-                        sendDatagram.Reset().Write((byte)SendMessageType.Logined).Write(foundUser_2.Serialize(), 0);
+                        sendDatagram.Reset().Write((byte)SendMessageType.Logined).Write(loginUser.Serialize(), 0);
                         Network.SendReliable(senderID);
                     }
                     else
@@ -139,21 +139,21 @@ namespace Room.Handlers
 
                     break;
                 case ProviderType.Register:
-                    UserData newUser_2 = UsersDatabase.FindUser(accountID);
+                    UserData registerUser = UsersDatabase.FindUser(accountID);
 
-                    if (!object.Equals(newUser_2, null))
+                    if (!object.Equals(registerUser, null))
                     {
                         if (UsersDatabase.CheckLogin(login))
                         {
-                            newUser_2.Provider = ProviderType.Login;
-                            newUser_2.Nickname = nickname;
-                            newUser_2.Login = login;
-                            newUser_2.Password = password;
-                            UsersDatabase.UpdateUser(newUser_2);
+                            registerUser.Provider = ProviderType.Login;
+                            registerUser.Nickname = nickname;
+                            registerUser.Login = login;
+                            registerUser.Password = password;
+                            UsersDatabase.UpdateUser(registerUser);
 
-                            Network.Logined(newUser_2, senderID);
+                            Network.Logined(registerUser, senderID);
 
-                            sendDatagram.Reset().Write((byte)SendMessageType.Logined).Write(newUser_2.Serialize(), 0);
+                            sendDatagram.Reset().Write((byte)SendMessageType.Logined).Write(registerUser.Serialize(), 0);
                             Network.SendReliable(senderID);
                         }
                         else
