@@ -185,7 +185,7 @@ public class UserData
         result.AddRange(new byte[MaxFriendsCount * 8 - Friends.Count * 8]);
 
         for (int i = 0; i < Skins.Length; i++)
-            result.AddRange(BitConverter.GetBytes((Skins[i].TimeToUnix())));
+            result.AddRange(BitConverter.GetBytes(Skins[i].TimeToUnix()));
         result.AddRange(BitConverter.GetBytes(SelectedSkin));
 
         result.AddRange(Weapons);

@@ -106,7 +106,7 @@ public class UsersDatabase : MonoBehaviour
 
     public static UserData GetUser(int i)
     {
-        return UserData.Deserialize(Read((int)(16 + i * UserData.DataSize), UserData.DataSize));
+        return UserData.Deserialize(Read(16 + i * UserData.DataSize, UserData.DataSize));
     }
 
     public static UserData GetUser(long index)
@@ -204,9 +204,9 @@ public class UsersDatabase : MonoBehaviour
         for (int i = 0; i < count; i++)
         {
             long offset = 16 + i * UserData.DataSize;
-            UserData user = UserData.Deserialize(Read((int)offset, UserData.DataSize));
+            UserData user = UserData.Deserialize(Read(offset, UserData.DataSize));
             action(user);
-            Write(user.Serialize(), (int)(offset));
+            Write(user.Serialize(), offset);
         }
     }
 

@@ -65,7 +65,7 @@ namespace Room.Handlers
             }
 
             var max = Math.Min(leaderboard.Count, 50);
-            sendDatagram.Write((max));
+            sendDatagram.Write(max);
             foreach (var node in leaderboard)
             {
                 if (max-- < 1)

@@ -39,7 +39,7 @@ namespace Room.Handlers
                     if (Network.Listeners.TryGetValue(friendID, out var friendListener))
                     {
                         sendDatagram.Reset().Write((byte)SendMessageType.RemoveFriend).Write(accountID);
-                        Network.SendReliable(friendListener.Item1);
+                        Network.SendReliable(friendListener.id);
                     }
 
                     sendDatagram.Reset().Write((byte)SendMessageType.RemoveFriend).Write(friendID);
