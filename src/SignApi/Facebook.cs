@@ -1,5 +1,4 @@
 using System.Collections;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System;
@@ -161,18 +160,18 @@ namespace SignApi
             public static string GetFieldsString()
             {
                 var fields = typeof(UserResponseData).GetFields();
-                var stringWriter = new StringBuilder();
+                var builder = new StringBuilder();
 
                 for (int i = fields.Length - 1; i > 0; i--)
                 {
-                    stringWriter.Append(fields[i].Name);
-                    stringWriter.Append(',');
+                    builder.Append(fields[i].Name);
+                    builder.Append(',');
                 }
 
                 if (fields.Length > 0)
-                    stringWriter.Append(fields[0].Name);
+                    builder.Append(fields[0].Name);
 
-                return stringWriter.ToString();
+                return builder.ToString();
             }
         }
     }

@@ -50,16 +50,16 @@ namespace Room.Handlers
         }
         void WriteLeaderboard(Leaderboard leaderboard, Datagram sendDatagram)
         {
-            var cur = 0;
-            var userIDindex = sendDatagram.index;
+            var place = 0;
+            var placeIndex = sendDatagram.index;
             sendDatagram.Write(0L);
             foreach (var node in leaderboard)
             {
-                cur++;
+                place++;
                 if (accountID.Equals(node.UserID))
                 {
-                    var tmpIndex = sendDatagram.index;
-                    sendDatagram.Seek(userIDindex).Write(cur).Write(node.Rating).Seek(tmpIndex);
+                    var endIndex = sendDatagram.index;
+                    sendDatagram.Seek(placeIndex).Write(place).Write(node.Rating).Seek(endIndex);
                     break;
                 }
             }
