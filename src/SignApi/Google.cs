@@ -42,7 +42,7 @@ namespace SignApi
         static string GetOrderTransmissionUri(int transmission_id) => $"{WebSiteUri}/api/auth/order-trasmission?transmission_id={transmission_id}";
         static string GetReceiveCodeUri(int transmission_id) => $"{WebSiteUri}/api/auth/receive-code?transmission_id={transmission_id}";
         static string GetCodeAPIUri(int transmission_id) => $"https://accounts.google.com/o/oauth2/v2/auth?client_id={AppID}&scope=profile&response_type=code&state={{\"TransmissionID\":{transmission_id},\"GameName\":\"{GameName}\",\"GameIconUri\":\"{GameIconUri}\",\"CompanyIconUri\":\"{CompanyIconUri}\",\"Language\":\"{Language}\",\"Provider\":\"{Provider}\"}}&redirect_uri={GetRedirectUri()}";
-        static string GetAccessTokenAPIUri(string sign_code) => "https://oauth2.googleapis.com/token";
+        static string GetAccessTokenAPIUri() => "https://oauth2.googleapis.com/token";
         static Dictionary<string, string> GetAccessTokenAPIPostFields(string sign_code) => new() { { "client_id", AppID }, { "client_secret", ClientSecret }, { "redirect_uri", GetRedirectUri() }, { "code", sign_code }, { "grant_type", "authorization_code" } };
         static string GetUserDataAPIUri(string access_token) => $"https://www.googleapis.com/oauth2/v1/userinfo?alt=json&access_token={access_token}";
 
@@ -70,7 +70,7 @@ namespace SignApi
 
             IEnumerator getUserData()
             {
-                var request = UnityWebRequest.Post(GetAccessTokenAPIUri(signCode), GetAccessTokenAPIPostFields(signCode));
+                var request = UnityWebRequest.Post(GetAccessTokenAPIUri(), GetAccessTokenAPIPostFields(signCode));
                 yield return request.SendWebRequest();
 
                 if (!Equals(request.error, default))
